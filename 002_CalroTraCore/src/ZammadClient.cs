@@ -93,6 +93,20 @@ namespace CalroTra.Core
             return SendAsync<ZUser>(HttpMethod.Get, "users/me", null, ct);
         }
 
+        /// <summary>Токен устройства для текущих учётных данных; null — сервер не выдаёт токены.</summary>
+        public async Task<string> TryCreateAccessTokenAsync(string name, CancellationToken ct = default(CancellationToken))
+        {
+            try
+            {
+                JObject res = await SendAsync<JObject>(HttpMethod.Post, "user_access_token",
+                    new JObject { ["name"] = name, ["permission"] = new JArray("ticket.customer") }, ct).ConfigureAwait(false);
+                string token = (string)res?["token"];
+                return string.IsNullOrEmpty(token) ? null : token;
+            }
+            // A refusal (401, 403, 404, 422 …) means no token; transient failures propagate.
+            catch (ZammadException ex) when (!ex.IsTransient) { return null; }
+        }
+
         /// <summary>Все тикеты (страницами, лимит per_page ≤ 100 на странице).</summary>
         public async Task<List<ZTicket>> GetTicketsAsync(CancellationToken ct = default(CancellationToken))
         {

@@ -148,7 +148,7 @@ namespace CalroTra
         public ZammadClient MakeClient(StoredCredential cred = null)
         {
             var c = new ZammadClient(new Uri(Settings.ServerUrl),
-                                     version: AppPaths.Version, os: SystemInfo.ShortOs());
+                                     appVersion: AppPaths.Version, osInfo: SystemInfo.ShortOs());
             if (cred != null)
             {
                 if (cred.Kind == "token") c.UseToken(cred.Secret);

@@ -27,7 +27,7 @@ public sealed class TicketViewModel : INotifyPropertyChanged
     public long Id => Ticket.Id;
     public string Title => Ticket.Title;
     public string NumberText => "№ " + Ticket.Number;
-    public bool IsOpen => Status != ClientStatus.Closed;
+    public bool IsOpen => Status != ClientStatus.Resolved;
 
     public string Preview
     {
@@ -97,10 +97,10 @@ public static class StatusBrushes
     }
     private static readonly Dictionary<ClientStatus, (Brush Bg, Brush Fg)> Map = new()
     {
-        [ClientStatus.New] = (B("#EEF1F6"), B("#4A5568")),
-        [ClientStatus.InWork] = (B("#E6EEFF"), B("#2F5BEA")),
-        [ClientStatus.WaitClient] = (B("#FFF1D6"), B("#9A5B00")),
-        [ClientStatus.Closed] = (B("#E3F5EA"), B("#1E7B45"))
+        [ClientStatus.Accepted] = (B("#EEF1F6"), B("#4A5568")),
+        [ClientStatus.InProgress] = (B("#E6EEFF"), B("#2F5BEA")),
+        [ClientStatus.WaitingForYou] = (B("#FFF1D6"), B("#9A5B00")),
+        [ClientStatus.Resolved] = (B("#E3F5EA"), B("#1E7B45"))
     };
     /// <summary>
     /// The indexer throws KeyNotFoundException for any status that is not in Map.
