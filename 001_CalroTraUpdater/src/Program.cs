@@ -161,50 +161,55 @@ namespace CalroTra.Updater
                     using (var s = http.GetStreamAsync(publisher).GetAwaiter().GetResult())
                     using (var f = File.Create(msiPath)) s.CopyTo(f);
 
-                    string actual;
-                    using (var f = File.OpenRead(msiPath)) actual = UpdateManifest.Sha256Hex(f);
-                    if (!string.Equals(actual, manifest.Sha256, StringComparison.OrdinalIgnoreCase))
+                    // The package stays open, shared for reading only, from the hash check until
+                    // msiexec ends, so nobody can change or replace it in between.
+                    using (var pkg = new FileStream(msiPath, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
-                        // The mismatching file is removed before throwing, so no unverified
-                        // package remains.
-                        File.Delete(msiPath);
-                        throw new InvalidDataException("SHA-256 не сходится: " + actual + " != " + manifest.Sha256);
-                    }
-
-                    File.WriteAllText(Flag, manifest.Version);
-                    try
-                    {
-                        // Agent copies get up to 30 seconds to exit by themselves, and any still
-                        // running are then killed, with a failed kill only logged.
-                        WaitForExit(TimeSpan.FromSeconds(30));
-                        foreach (var p in Process.GetProcessesByName("CalroTra"))
+                        var actual = UpdateManifest.Sha256Hex(pkg);
+                        if (!string.Equals(actual, manifest.Sha256, StringComparison.OrdinalIgnoreCase))
                         {
-                            Log.Warn($"killing pid {p.Id} (session {p.SessionId})", null);
-                            try { p.Kill(); } catch (Exception e) { Log.Warn("kill", e); }
+                            // The mismatching file is removed before throwing, so no unverified
+                            // package remains.
+                            pkg.Dispose();
+                            File.Delete(msiPath);
+                            throw new InvalidDataException("SHA-256 не сходится: " + actual + " != " + manifest.Sha256);
                         }
 
-                        var log = Path.Combine(MachineData, "logs",
-                            "msi-" + manifest.Version + "-" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".log");
-                        var psi = new ProcessStartInfo("msiexec.exe",
-                            "/i \"" + msiPath + "\" /qn /norestart /l*v \"" + log + "\"")
+                        File.WriteAllText(Flag, manifest.Version);
+                        try
                         {
-                            UseShellExecute = false,
-                            CreateNoWindow = true,
-                        };
-                        using (var p = Process.Start(psi))
-                        {
-                            p.WaitForExit();
-                            Log.Info($"msiexec exit {p.ExitCode}");
-                            // 3010 is the Windows Installer code for success with restart
-                            // required, so only other non-zero codes give exit 4.
-                            if (p.ExitCode != 0 && p.ExitCode != 3010) return 4;
+                            // Agent copies get up to 30 seconds to exit by themselves, and any still
+                            // running are then killed, with a failed kill only logged.
+                            WaitForExit(TimeSpan.FromSeconds(30));
+                            foreach (var p in Process.GetProcessesByName("CalroTra"))
+                            {
+                                Log.Warn($"killing pid {p.Id} (session {p.SessionId})", null);
+                                try { p.Kill(); } catch (Exception e) { Log.Warn("kill", e); }
+                            }
+
+                            var log = Path.Combine(MachineData, "logs",
+                                "msi-" + manifest.Version + "-" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".log");
+                            var psi = new ProcessStartInfo("msiexec.exe",
+                                "/i \"" + msiPath + "\" /qn /norestart /l*v \"" + log + "\"")
+                            {
+                                UseShellExecute = false,
+                                CreateNoWindow = true,
+                            };
+                            using (var p = Process.Start(psi))
+                            {
+                                p.WaitForExit();
+                                Log.Info($"msiexec exit {p.ExitCode}");
+                                // 3010 is the Windows Installer code for success with restart
+                                // required, so only other non-zero codes give exit 4.
+                                if (p.ExitCode != 0 && p.ExitCode != 3010) return 4;
+                            }
                         }
-                    }
-                    finally
-                    {
-                        // This runs after success, failure codes and exceptions alike, and a
-                        // failed delete is ignored.
-                        try { File.Delete(Flag); } catch { }
+                        finally
+                        {
+                            // This runs after success, failure codes and exceptions alike, and a
+                            // failed delete is ignored.
+                            try { File.Delete(Flag); } catch { }
+                        }
                     }
                     Log.Info("updated to " + manifest.Version);
                     return 0;

@@ -237,7 +237,7 @@ namespace CalroTra.Core
                         case "em": case "i": Walk(c, bold, true); break;
                         case "a":
                             {
-                                var url = c.GetAttributeValue("href", "");
+                                var url = WebUtility.HtmlDecode(c.GetAttributeValue("href", ""));
                                 var text = Collapse(WebUtility.HtmlDecode(c.InnerText)).Trim();
                                 // Only a safe href becomes a link, with the trimmed URL, and its
                                 // text falls back to the URL when empty; an anchor with an unsafe
@@ -249,7 +249,7 @@ namespace CalroTra.Core
                             }
                         case "img":
                             {
-                                var alt = c.GetAttributeValue("alt", "");
+                                var alt = WebUtility.HtmlDecode(c.GetAttributeValue("alt", ""));
                                 // An image becomes an italic placeholder that includes the alt
                                 // text when present; the image source is not kept.
                                 Cur.Inlines.Add(new TextInline { Text = alt.Length > 0 ? "[изображение: " + alt + "]" : "[изображение]", Italic = true });

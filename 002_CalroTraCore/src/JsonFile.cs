@@ -129,13 +129,15 @@ namespace CalroTra.Core
         public OutboxItem Add(long? ticketId, string title, string text, IEnumerable<UploadFile> files)
         {
             var item = new OutboxItem { TicketId = ticketId, Title = title, Text = text };
-            // Attachments are written into outbox-files/<Id> before the item joins the list and is
-            // saved, so a failed write throws before anything is queued.
+            // Attachments are written into outbox-files/<Id>/<index> before the item joins the list
+            // and is saved, so a failed write throws before anything is queued, and two files of the
+            // same name keep their names without overwriting each other.
             var fdir = Path.Combine(_dir, "outbox-files", item.Id);
             Directory.CreateDirectory(fdir);
             foreach (var f in files ?? Enumerable.Empty<UploadFile>())
             {
-                var p = Path.Combine(fdir, SafeName(f.FileName));
+                var p = Path.Combine(fdir, item.FilePaths.Count.ToString(), SafeName(f.FileName));
+                Directory.CreateDirectory(Path.GetDirectoryName(p));
                 File.WriteAllBytes(p, f.Data);
                 item.FilePaths.Add(p);
             }

@@ -135,11 +135,13 @@ namespace CalroTra
         }
 
         /// <summary>
-        /// Reads, patches and rewrites only the ServerUrl field. Unreadable JSON or any I/O error
-        /// is only logged, and the in-memory setting then stays at its old value.
+        /// Reads, patches and rewrites only the ServerUrl field. The in-memory setting takes the new
+        /// address first, so sign-in uses it even when unreadable JSON or an I/O error, which is
+        /// only logged, keeps it out of the file.
         /// </summary>
         private void SaveServer(string server)
         {
+            _app.Settings.ServerUrl = server;
             try
             {
                 // Меняем только адрес сервера, остальные поля файла настроек сохраняются как есть.
@@ -150,7 +152,6 @@ namespace CalroTra
                     : new Newtonsoft.Json.Linq.JObject();
                 j["ServerUrl"] = server;
                 File.WriteAllText(file, j.ToString());
-                _app.Settings.ServerUrl = server;
             }
             catch (Exception ex) { Log.Warn("save server", ex); }
         }

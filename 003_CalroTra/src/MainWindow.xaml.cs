@@ -697,6 +697,12 @@ public partial class MainWindow : Window
         {
             MessageBox.Show(this, "Не удалось скачать вложение: " + ex.Message, "Contoso Desk");
         }
+        catch (IOException ex)
+        {
+            // For example, the earlier copy is still open and locked by another program.
+            Log.Warn("attachment", ex);
+            MessageBox.Show(this, "Не удалось открыть вложение: " + ex.Message, "Contoso Desk");
+        }
     }
 
     private void OpenOriginal(ZArticle a)
@@ -748,9 +754,11 @@ public partial class MainWindow : Window
         // Disabled for the duration of the send to block a second click or Ctrl+Enter from sending
         // twice.
         SendButton.IsEnabled = false;
+        bool sent = false;
         try
         {
             await _client.ReplyAsync(vm.Id, text, files);
+            sent = true;
             Log.Info($"reply sent ticket={vm.Id} files={files.Count}");
             ClearReply(vm);
             // Reloads after success, so the new message appears from the server with its real id
@@ -765,8 +773,8 @@ public partial class MainWindow : Window
         {
             // A transient failure queues the reply under this request id, with no title, and
             // clears the composer as if it had been sent. The pending bubble shows it until the
-            // outbox flushes.
-            _outbox.Add(vm.Id, null, text, files);
+            // outbox flushes. A reply the server already took, whose reload failed, is not queued.
+            if (!sent) _outbox.Add(vm.Id, null, text, files);
             Log.Warn("reply queued", ex);
             SetOnline(false);
             ClearReply(vm);
@@ -906,9 +914,11 @@ public partial class MainWindow : Window
         string full = body + "\n\n—\n" + SystemInfo.Line();
         var files = new List<UploadFile>(_newFiles);
         CreateButton.IsEnabled = false;
+        bool created = false;
         try
         {
             var t = await _client.CreateTicketAsync(title, full, files, _app.Settings.GroupId, _app.Settings.Tags);
+            created = true;
             Log.Info($"ticket created id={t.Id} number={t.Number} files={files.Count}");
             // The form is cleared right after the server accepts the request, before the follow-up
             // fetches, so a failure in those fetches cannot lead to a second submit.
@@ -935,15 +945,16 @@ public partial class MainWindow : Window
         catch (ZammadException ex) when (ex.IsTransient)
         {
             // Queued with a null request id and the title, which FlushOutbox uses to create the
-            // request instead of replying.
-            _outbox.Add(null, title, full, files);
+            // request instead of replying. A request the server already created is not queued,
+            // and the next refresh lists it.
+            if (!created) _outbox.Add(null, title, full, files);
             Log.Warn("ticket queued", ex);
             SetOnline(false);
             ResetNew();
             // Reuses the cancel handler to return to the empty view. Its sender and args are never
             // read.
             OnCancelNew(null!, null!);
-            MessageBox.Show(this, "Нет связи с сервером. Заявка сохранена и отправится автоматически, как только связь появится.",
+            if (!created) MessageBox.Show(this, "Нет связи с сервером. Заявка сохранена и отправится автоматически, как только связь появится.",
                 "Contoso Desk");
         }
         catch (ZammadException ex)

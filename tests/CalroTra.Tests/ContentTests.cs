@@ -26,21 +26,21 @@ public class HtmlContentTests
     public void Html_keeps_bold_headings_lists_and_safe_links_only()
     {
         var doc = HtmlContent.Parse(
-            "<h2>Title</h2><p>Use <b>this</b> <a href=\"javascript:alert(1)\">trick</a> or <a href=\"https://kb.example\">docs</a></p>" +
+            "<h2>Title</h2><p>Use <b>this</b> <a href=\"javascript:alert(1)\">trick</a> or <a href=\"https://kb.example/?a=1&amp;b=2\">docs</a></p>" +
             "<ul><li>one</li><li><p>two</p><p>lines</p></li></ul><script>alert(2)</script>", "text/HTML; charset=utf-8");
 
         Assert.True(((TextInline)((ParagraphBlock)doc.Blocks[0]).Inlines[0]).Bold);
         var para = (ParagraphBlock)doc.Blocks[1];
         Assert.Contains(para.Inlines, i => i is TextInline { Text: "this", Bold: true });
         Assert.Contains(para.Inlines, i => i is TextInline { Text: "trick" });
-        Assert.Equal("https://kb.example", para.Inlines.OfType<LinkInline>().Single().Url);
+        Assert.Equal("https://kb.example/?a=1&b=2", para.Inlines.OfType<LinkInline>().Single().Url);
         Assert.Equal(2, ((ListBlock)doc.Blocks[2]).Items.Count);
         Assert.Equal("Title\nUse this trick or docs\n• one\n• two\nlines", doc.PlainText());
         Assert.False(doc.IsComplex);
     }
 
     [Theory]
-    [InlineData("<p>Look <img src=\"cid:1\" alt=\"chart\"></p>", "Look [изображение: chart]")]
+    [InlineData("<p>Look <img src=\"cid:1\" alt=\"Q1 &amp; Q2\"></p>", "Look [изображение: Q1 & Q2]")]
     [InlineData("<table><tr><td>a</td><td>b</td><td>c</td></tr></table>", "a  b  c")]
     public void Images_and_layout_tables_mark_the_content_complex(string html, string plain)
     {

@@ -86,7 +86,8 @@ public class OutboxTests : TempDirTest
         var outbox = new Outbox(Dir);
         var item = outbox.Add(9, null, "reply", new[]
         {
-            new UploadFile { FileName = "logs/Отчёт.PDF", MimeType = "x/ignored", Data = Encoding.UTF8.GetBytes("pdf") }
+            new UploadFile { FileName = "logs/Отчёт.PDF", MimeType = "x/ignored", Data = Encoding.UTF8.GetBytes("pdf") },
+            new UploadFile { FileName = "old/Отчёт.PDF", Data = Encoding.UTF8.GetBytes("old") }
         });
         outbox.Add(null, "New ticket", "body", null!);
 
@@ -94,10 +95,10 @@ public class OutboxTests : TempDirTest
         Assert.Equal(2, reopened.Items.Count);
         var loaded = reopened.Items.Single(i => i.Id == item.Id);
         Assert.Equal(9, loaded.TicketId);
-        var file = Assert.Single(reopened.LoadFiles(loaded));
-        Assert.Equal("Отчёт.PDF", file.FileName);
-        Assert.Equal("application/pdf", file.MimeType);
-        Assert.Equal("pdf", Encoding.UTF8.GetString(file.Data));
+        var files = reopened.LoadFiles(loaded);
+        Assert.All(files, f => Assert.Equal("Отчёт.PDF", f.FileName));
+        Assert.Equal("application/pdf", files[0].MimeType);
+        Assert.Equal(new[] { "pdf", "old" }, files.Select(f => Encoding.UTF8.GetString(f.Data)));
 
         reopened.Remove(loaded);
 
