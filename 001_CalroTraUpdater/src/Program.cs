@@ -131,7 +131,7 @@ namespace CalroTra.Updater
                     // Every later check uses the manifest returned here from the raw bytes, the
                     // signature text and the embedded constant, and an exception from this call
                     // ends the run with exit 2.
-                    var manifest = UpdateManifest.ParseVerified(raw, sig, "831BjZg8Ak3EZIXr5kOF5YF8QGSUwkXfG8yxDUiVoas=");
+                    var manifest = UpdateManifest.ParseVerified(raw, sig, UpdateManifest.ReleasePublicKey);
 
                     var publisher = new Uri(manifest.Url);
                     // The package host must equal the manifest host, ignoring case, and this is

@@ -45,10 +45,10 @@ namespace CalroTra.Core
         }
     }
 
-    /// <summary>Прочитанность и черновики (рабочее решение 2026-09-19, Polishing Guide atd1b).</summary>
+    /// <summary>Прочитанность и черновики.</summary>
     public sealed class ReadState
     {
-        /// <summary>unread = статья.Id > LastSeenArticle[тиket]</summary>
+        /// <summary>unread = статья.Id > LastSeenArticle[тикет]</summary>
         public Dictionary<long, long> LastSeenArticle { get; set; } = new Dictionary<long, long>();
         /// <summary>Снимок updated_at из последнего загрузки — для дельты опроса без N запросов.</summary>
         public Dictionary<long, DateTime> KnownUpdatedAt { get; set; } = new Dictionary<long, DateTime>();

@@ -33,7 +33,7 @@ namespace CalroTra.Core
             catch { }
         }
 
-        /// <summary>Guardrail (рецензия 2026-09-21): ни заголовки, ни сообщения
+        /// <summary>Ни заголовки, ни сообщения
         /// с конкретными значениями не могут попасть в лог даже случайно.
         /// Заменяет известный формат Token token=..., Authorization: ..., password в JSON.</summary>
         static readonly Regex Secret = new Regex(

@@ -99,7 +99,7 @@ namespace CalroTra.Core
         public byte[] Data { get; set; }
     }
 
-    /// <summary>Манифест R2: внутренний статус → клиентский.</summary>
+    /// <summary>Внутренний статус → клиентский.</summary>
     public static class TicketStatus
     {
         public static bool IsClosedState(string state)

@@ -181,7 +181,7 @@ public partial class MainWindow : Window
                     // last-seen id. Example: in-memory ids 10, 14, 17 give 17, so only fetched
                     // agent messages with ids 18 and up are notified.
                     long prevMax = vm.Articles?.Select(a => a.Id).DefaultIfEmpty(0L).Max()
-                                   ?? DictExt.GetValueOrDefaultSafe(_state.LastSeenArticle, t.Id);
+                                   ?? _state.LastSeenArticle.GetValueOrDefaultSafe(t.Id);
                     // First-run baseline: mark everything seen without notifying.
                     if (baseline)
                         _state.MarkSeen(t.Id, fresh);
